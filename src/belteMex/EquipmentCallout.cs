@@ -396,7 +396,7 @@ namespace belteMex
             GameFiber.Sleep(1800);
 
             Off1("Sergeant – is that my unit you found?"); GameFiber.Sleep(4700);
-            Sgt("Abandoned near LSIA. Trunk was open. Your equipment may have been taken."); GameFiber.Sleep(6000);
+            Sgt("Abandoned " + _vehicleArea + ". Trunk was open. Your equipment may have been taken."); GameFiber.Sleep(6000);
             Off1("Damn... I parked it at the impound this morning. Someone must have gotten to it."); GameFiber.Sleep(6000);
             Sgt("We'll need a full inventory of what was in that vehicle."); GameFiber.Sleep(4500);
             Off1("Understood. I'll have it ready within the hour."); GameFiber.Sleep(4500);
