@@ -63,11 +63,13 @@ static class Program
         int said;
         do
         {
-            said = Game.Lines.Count(l => l.StartsWith("[subtitle]") || l.StartsWith("[notification]"));
+            said = Said();
             GameFiber.Sleep(9000);
             Answer(menuKey);
-        } while (Game.Lines.Count(l => l.StartsWith("[subtitle]") || l.StartsWith("[notification]")) > said);
+        } while (Said() > said);
     }
+
+    static int Said() => Game.Lines.Count(l => l.StartsWith("[subtitle]") || l.StartsWith("[notification]"));
 
     static void Press(Keys key)
     {
