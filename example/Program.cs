@@ -14,7 +14,14 @@ static class Program
     const int GameMinutes = 15;             // how long the player plays at most
     static int seen;
 
+    // The game runs in its own folder; Play reads the settings only once it is there.
     static int Main(string[] args)
+    {
+        Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        return Play(args);
+    }
+
+    static int Play(string[] args)
     {
         if (args.Length == 0) { Console.WriteLine("usage: Example.exe \"<callout name>\" [accept|decline]"); return 2; }
         Keys menuKey = args.Length > 1 && args[1] == "decline" ? ChillConfig.DisputeDeclineKey : ChillConfig.DisputeAcceptKey;

@@ -1,14 +1,12 @@
-using System.IO;
 using System.Windows.Forms;
 using Rage;
 
 namespace belteMex
 {
-    // The plugin's settings, read once from belteMex.ini beside belteMex.dll (Plugins/LSPDFR/).
+    // The plugin's settings, read once from Plugins/LSPDFR/belteMex.ini under the game's folder (the working folder).
     public static class ChillConfig
     {
-        private static readonly InitializationFile Ini = new InitializationFile(
-            Path.Combine(Path.GetDirectoryName(typeof(ChillConfig).Assembly.Location), "belteMex.ini"));
+        private static readonly InitializationFile Ini = new InitializationFile(@"Plugins/LSPDFR/belteMex.ini");
 
         public static readonly Keys InteractKey       = Ini.ReadEnum("Keys", "InteractKey", Keys.Y);
         public static readonly Keys EndKey            = Ini.ReadEnum("Keys", "EndKey", Keys.End);
