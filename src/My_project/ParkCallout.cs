@@ -580,7 +580,7 @@ namespace belteMex
                 if (Vector3.Distance(Game.LocalPlayer.Character.Position,
                                      _leader.Position) < 15f)
                     Game.DisplayHelp(
-                        "Press ~b~[Y]~w~ to speak with the group.");
+                        "Press ~b~" + ChillConfig.IKS + "~w~ to speak with the group.");
         }
 
         // ── End ───────────────────────────────────────────────
