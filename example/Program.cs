@@ -14,7 +14,8 @@ static class Program
     const int GameMinutes = 15;             // how long the player plays at most
     static int seen;
 
-    // The game runs in its own folder; Play reads the settings only once it is there.
+    // The game runs in its own folder. Mono may read ChillConfig as it compiles a method that uses it,
+    // so only Play, called once the folder is set, uses the settings.
     static int Main(string[] args)
     {
         Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
