@@ -16,13 +16,12 @@ namespace belteMex.Tests
         [InlineData(6, 1, null, "Driver is refusing to cooperate.", "Vehicle moved.")]
         public void CallerThenOtherDriverThenTheOfficersChoice(int spot, int outcome, string choice, string shown, string notShown)
         {
-            var callout = Play.Start("Parking Dispute", c => Play.Set(c, "_spot", ((Array)Play.Static(c.GetType(), "Spots")).GetValue(spot)));
-            Ped a = Play.Until(() => Play.Field<Ped>(callout, "_pedA"));
-            Ped b = Play.Until(() => Play.Field<Ped>(callout, "_pedB"));
+            var callout = Start(spot, out Ped a, out Ped b);
             Play.Set(callout, "_outcome", outcome);
-            Play.TalkTo(b);
+            bool carAcrossSpaces = spot == 6; // there PedA calls and PedB owns the car
+            Play.TalkTo(carAcrossSpaces ? a : b);
             Play.Until(() => Play.Field<bool>(callout, "_callerDone"));
-            Play.TalkTo(a);
+            Play.TalkTo(carAcrossSpaces ? b : a);
             if (choice != null)
             {
                 Play.Await(ChillConfig.AKS);
@@ -32,6 +31,16 @@ namespace belteMex.Tests
             Play.Finish(callout);
             if (notShown != null) Assert.False(Play.Shown(notShown));
             Assert.False(Play.Field<Blip>(callout, "_sceneBlip").IsValid());
+            Vehicle carB = Play.Field<Vehicle>(callout, "_vehB");
+            Assert.True(carB == null || carB.Position != Play.Field<Vehicle>(callout, "_vehA").Position);
+        }
+
+        private static LSPD_First_Response.Mod.Callouts.Callout Start(int spot, out Ped a, out Ped b)
+        {
+            var callout = Play.Start("Parking Dispute", c => Play.Set(c, "_spot", ((Array)Play.Static(c.GetType(), "Spots")).GetValue(spot)));
+            a = Play.Until(() => Play.Field<Ped>(callout, "_pedA"));
+            b = Play.Until(() => Play.Field<Ped>(callout, "_pedB"));
+            return callout;
         }
     }
 }

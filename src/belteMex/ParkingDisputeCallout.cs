@@ -236,7 +236,7 @@ namespace belteMex
             if (_spot.VehCPos != Vector3.Zero) ClearVehiclesAt(_spot.VehCPos);
 
             _vehA = SpawnVehicle(model1, _spot.VehAPos, _spot.VehAHdg);
-            _vehB = SpawnVehicle(model2, _spot.VehBPos, _spot.VehBHdg);
+            if (_spot.VehBPos != _spot.VehAPos) _vehB = SpawnVehicle(model2, _spot.VehBPos, _spot.VehBHdg); // spot type 2: one car across the spaces
 
             string ped1 = CivilianPeds[_rndD.Next(CivilianPeds.Length)];
             string ped2; do { ped2 = CivilianPeds[_rndD.Next(CivilianPeds.Length)]; } while (ped2 == ped1);
@@ -914,6 +914,7 @@ namespace belteMex
             Ped player = Game.LocalPlayer.Character;
             float dA = OKP(_pedA) ? Vector3.Distance(player.Position, _pedA.Position) : 999f;
             float dB = OKP(_pedB) ? Vector3.Distance(player.Position, _pedB.Position) : 999f;
+            if (_spotType == 2) { float dC = dA; dA = dB; dB = dC; } // spot type 2: the caller is PedA, the owner PedB
 
             // When player arrives nearby: re-face all peds toward player
             if (!_playerArrivedNear && !_callerDone && (dA < 20f || dB < 20f))
