@@ -38,6 +38,16 @@ namespace belteMex.Tests
         }
 
         [Fact]
+        public void GroupFallsSilentWhenLspdfrEndsTheCallout()
+        {
+            var callout = Play.Start("Noise Disturbance");
+            Ped leader = Play.Until(() => Play.Field<Ped>(callout, "_leader"));
+            Play.Until(() => Play.Called("TASK_START_SCENARIO_IN_PLACE", leader)); // the whole group stands
+            Ped[] group = Play.Field<List<Ped>>(callout, "_crowd").Concat(new[] { leader }).ToArray();
+            Assert.False(Play.CalledAfterLspdfrEnds(callout, "PLAY_PED_AMBIENT_SPEECH_NATIVE", group));
+        }
+
+        [Fact]
         public void AggressiveGroupArmsItselfAndAttacks()
         {
             List<Ped> group = TalkToTheGroup(true, out var callout);

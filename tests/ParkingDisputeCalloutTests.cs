@@ -35,6 +35,13 @@ namespace belteMex.Tests
             Assert.True(carB == null || carB.Position != Play.Field<Vehicle>(callout, "_vehA").Position);
         }
 
+        [Fact]
+        public void DriversStopArguingWhenLspdfrEndsTheCallout()
+        {
+            var callout = Start(0, out Ped a, out Ped b);
+            Assert.False(Play.CalledAfterLspdfrEnds(callout, "PLAY_PED_AMBIENT_SPEECH_NATIVE", a, b));
+        }
+
         private static LSPD_First_Response.Mod.Callouts.Callout Start(int spot, out Ped a, out Ped b)
         {
             var callout = Play.Start("Parking Dispute", c => Play.Set(c, "_spot", ((Array)Play.Static(c.GetType(), "Spots")).GetValue(spot)));

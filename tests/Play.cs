@@ -85,6 +85,19 @@ namespace belteMex.Tests
         public static int Count(string text) => Shown().Count(l => l.Contains(text));
         public static void Await(string text) => Until(() => Shown(text), text);
         public static bool Called(string native, Entity first) => NativeFunction.Called.Any(c => c.Name == native && c.Args.Length > 0 && c.Args[0] == first);
+        private static int Calls(string native, Entity[] first) => NativeFunction.Called.Count(c => c.Name == native && c.Args.Length > 0 && first.Contains(c.Args[0] as Entity));
+
+        // Once `native` is called on the peds, LSPDFR ends the callout (the player died, or ended it from
+        // LSPDFR's menu); tells whether the native is still called on them a while later.
+        public static bool CalledAfterLspdfrEnds(Callout callout, string native, params Entity[] peds)
+        {
+            Until(() => Calls(native, peds) > 0, native);
+            callout.End();
+            GameFiber.Sleep(15000);
+            int ended = Calls(native, peds);
+            GameFiber.Sleep(30000);
+            return Calls(native, peds) > ended;
+        }
 
         public static void Until(Func<bool> done, string what = "the condition")
         {

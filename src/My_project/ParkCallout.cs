@@ -587,6 +587,7 @@ namespace belteMex
 
         public override void End()
         {
+            _ended = true;
             try
             {
                 // Alle Blips löschen

@@ -230,6 +230,7 @@ namespace belteMex
 
         public override void End()
         {
+            _ended = true;
             try
             {
                 if (_suspectBlip != null && _suspectBlip.IsValid()) _suspectBlip.Delete();

@@ -479,6 +479,7 @@ namespace belteMex
 
         public override void End()
         {
+            _ended = true;
             try
             {
                 foreach (var b in new[] { _citizenBlip, _officer1Blip, _vehicleBlip, _officer2Blip, _areaBlip })

@@ -967,6 +967,7 @@ namespace belteMex
 
         public override void End()
         {
+            _ended = true;
             try {
                 if (_sceneBlip  != null && _sceneBlip.IsValid())  _sceneBlip.Delete();
                 if (_pedABlip   != null && _pedABlip.IsValid())   _pedABlip.Delete();

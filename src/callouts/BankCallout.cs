@@ -395,6 +395,7 @@ namespace belteMex
 
         public override void End()
         {
+            _ended = true;
             try {
                 if (_sceneBlip != null && _sceneBlip.IsValid()) _sceneBlip.Delete();
                 if (_custBlip  != null && _custBlip.IsValid())  _custBlip.Delete();

@@ -681,6 +681,7 @@ namespace belteMex
 
         public override void End()
         {
+            _ended = true;
             try {
                 if (_areaBlip != null && _areaBlip.IsValid()) _areaBlip.Delete();
                 if (_suspectBlip != null && _suspectBlip.IsValid()) _suspectBlip.Delete();
