@@ -236,7 +236,7 @@ namespace belteMex
             if (OKW(_tankerCab))
             {
                 Vector3 trailerSpawn = new Vector3(
-                    _suspectPos.X - (float)Math.Sin(rad) * 14f,
+                    _suspectPos.X + (float)Math.Sin(rad) * 14f,
                     _suspectPos.Y - (float)Math.Cos(rad) * 14f,
                     _suspectPos.Z);
                 _tankerTrailer = SpawnVehK("tanker2", trailerSpawn, heading);

@@ -108,15 +108,17 @@ namespace Rage
     {
         private static readonly List<Entity> All = new List<Entity>();
 
-        protected Entity(Model model, Vector3 position)
+        protected Entity(Model model, Vector3 position, float heading)
         {
             Model = model;
             Position = position;
+            Heading = heading;
             lock (All) All.Add(this);
         }
 
         public Model Model { get; }
         public Vector3 Position { get; set; }
+        public float Heading { get; }
         public bool IsPersistent { get; set; }
         public bool IsValid() { lock (All) return All.Contains(this); }
         public void Dismiss() => IsPersistent = false;
@@ -132,7 +134,7 @@ namespace Rage
 
     public class Ped : Entity
     {
-        public Ped(Model model, Vector3 position, float heading) : base(model, position)
+        public Ped(Model model, Vector3 position, float heading) : base(model, position, heading)
         {
             MaxHealth = Health = 200;
             Tasks = new TaskInvoker(this);
@@ -169,7 +171,7 @@ namespace Rage
 
     public class Vehicle : Entity
     {
-        public Vehicle(Model model, Vector3 position, float heading) : base(model, position) { }
+        public Vehicle(Model model, Vector3 position, float heading) : base(model, position, heading) { }
     }
 
     public class Blip

@@ -1,3 +1,4 @@
+using System;
 using LSPD_First_Response.Mod.API;
 using Rage;
 using Rage.Native;
@@ -23,6 +24,11 @@ namespace belteMex.Tests
             Vehicle cab = Play.Until(() => Play.Field<Vehicle>(callout, "_tankerCab"));
             Ped suspect = Play.Until(() => Play.Field<Ped>(callout, "_suspect"));
             Assert.True(suspect.IsInVehicle(cab, false));
+            // the cab heads (-sin h, cos h), as the game's headings go: the trailer stands 14 m behind it
+            Vehicle trailer = Play.Field<Vehicle>(callout, "_tankerTrailer");
+            double h = cab.Heading * Math.PI / 180;
+            Assert.Equal(cab.Position.X + 14 * Math.Sin(h), trailer.Position.X, 1);
+            Assert.Equal(cab.Position.Y - 14 * Math.Cos(h), trailer.Position.Y, 1);
             Play.Player.Position = Play.Field<Vector3>(callout, "_suspectPos");
             Play.Await("[pursuit] active for the player: g_m_y_lost_01");
             if (arrest)
