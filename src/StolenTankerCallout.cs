@@ -332,6 +332,7 @@ namespace belteMex
                     if (OKK(_suspect) && OKW(_tankerCab) && !_suspect.IsInVehicle(_tankerCab, false))
                     {
                         GameFiber.Sleep(5000);
+                        elapsed += 5;
                         if (_ended) return;
                         bool exited = OKK(_suspect) && !_suspect.IsInVehicle(_tankerCab, false);
                         bool arrested = !OKK(_suspect) || _suspect.IsDead;
