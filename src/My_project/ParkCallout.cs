@@ -520,7 +520,7 @@ namespace belteMex
                 NativeFunction.CallByName<uint>("TASK_COMBAT_PED",
                     (NativeArgument)p, (NativeArgument)Game.LocalPlayer.Character, (NativeArgument)0, (NativeArgument)16);
             }
-            _canEnd = true;
+            ShowEndHint();
         }
 
         private void ShowEndHint()

@@ -583,7 +583,7 @@ namespace belteMex
                 });
             }
 
-            _canEnd = true;
+            ShowEndHint();
         }
 
         private void ShowEndHint()
