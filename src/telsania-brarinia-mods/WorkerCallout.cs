@@ -357,8 +357,8 @@ namespace belteMex
             for (int i = 0; i < 3; i++) if (!_witnessDialogDone[i]) { next = i; break; }
             if (next >= 0 && _witnessBlips[next] != null && _witnessBlips[next].IsValid())
                 _witnessBlips[next].EnableRoute(Color.Green);
-            if (next < 0)
-                RunSummary();
+            if (next < 0 && _phase == 2) // once, though the talks overlap
+            { _phase = 3; RunSummary(); }
         }
 
         private void RunSummary()
