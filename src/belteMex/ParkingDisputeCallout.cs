@@ -181,7 +181,7 @@ namespace belteMex
         private ParkSpot _spot;
         private int      _spotType   = 0;
         private Ped      _pedA, _pedB;
-        private Vehicle  _vehA, _vehB;
+        private Vehicle  _vehA, _vehB, _vehC;
         private Blip     _sceneBlip, _pedABlip, _pedBBlip;
         private bool     _pedAFemale = false;
         private bool     _pedBFemale = false;
@@ -251,8 +251,8 @@ namespace belteMex
             {
                 try { NativeFunction.CallByName<uint>("CLEAR_AREA_OF_VEHICLES", _spot.VehCPos.X, _spot.VehCPos.Y, _spot.VehCPos.Z, 6f, false); } catch {}
                 string cMdl = VehicleModels[_rndD.Next(VehicleModels.Length)];
-                Vehicle cVeh = SpawnVehicle(cMdl, _spot.VehCPos, _spot.VehCHdg);
-                if (cVeh != null) cVeh.IsPersistent = true;
+                _vehC = SpawnVehicle(cMdl, _spot.VehCPos, _spot.VehCHdg);
+                if (_vehC != null) _vehC.IsPersistent = true;
             }
 
             if (OKP(_pedB)) { _pedBBlip = _pedB.AttachBlip(); _pedBBlip.Color = Color.Green;  _pedBBlip.Scale = 0.85f; }
@@ -974,7 +974,7 @@ namespace belteMex
                 if (_pedBBlip   != null && _pedBBlip.IsValid())   _pedBBlip.Delete();
                 foreach (Ped p in new Ped[]{ _pedA, _pedB })
                     if (OKP(p) && !p.IsDead) { try { p.Dismiss(); } catch {} }
-                foreach (Vehicle v in new Vehicle[]{ _vehA, _vehB })
+                foreach (Vehicle v in new Vehicle[]{ _vehA, _vehB, _vehC })
                     if (OKV(v)) { try { v.Dismiss(); } catch {} }
             } catch {}
             base.End();
