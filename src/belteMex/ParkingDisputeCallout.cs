@@ -626,7 +626,7 @@ namespace belteMex
                 GameFiber.Sleep(4000);
             }
 
-            Game.DisplayNotification("~g~Situation resolved.~w~ The disabled bay is now free.");
+            Game.DisplayNotification("~g~Situation resolved.~w~ " + (_spot.ContextTag == "bank" ? "The bank customer space is now free." : "The disabled bay is now free."));
             ShowEndHintD();
         }
 
