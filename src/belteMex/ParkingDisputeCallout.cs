@@ -118,8 +118,8 @@ namespace belteMex
                 Center = new Vector3(1423.54f, 3622.14f, 34.23f),
                 VehAPos = new Vector3(1420.64f, 3623.91f, 34.23f), VehAHdg = 15.069f,
                 VehBPos = new Vector3(1426.44f, 3621.5f, 34.23f), VehBHdg = 195f,
-                PedAPos = new Vector3(1420.64f, 3623.91f, 34.23f), PedAHdg = 195f,
-                PedBPos = new Vector3(1426.44f, 3621.5f, 34.23f), PedBHdg = 15f
+                PedAPos = new Vector3(1422.57f, 3623.11f, 34.23f), PedAHdg = 195f,
+                PedBPos = new Vector3(1424.51f, 3622.3f, 34.23f), PedBHdg = 15f
             },
             new ParkSpot
             {
