@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using LSPD_First_Response.Mod.API;
 using LSPD_First_Response.Mod.Callouts;
-using Player = Rage.Game;
+using Game   = Rage.Game;
 using Ped    = Rage.Ped;
 using Blip   = Rage.Blip;
 using Vector3 = Rage.Vector3;
@@ -102,10 +102,10 @@ namespace belteMex
         // =============================================================
         //  NICHT-BLOCKIERENDE UNTERTITEL
         // =============================================================
-        private void Off(string t, int ms = 4500) => Player.DisplaySubtitle($"~b~~h~Officer:~h~ ~w~{t}", ms);
-        private void Emp(string t, int ms = 4500) => Player.DisplaySubtitle($"~y~~h~Employee:~h~ ~w~{t}", ms);
-        private void Sus(string t, int ms = 4500) => Player.DisplaySubtitle($"~r~~h~Suspect:~h~ ~w~{t}",  ms);
-        private void Disp(string t) => Player.DisplayNotification($"~b~~h~Dispatch:~h~ ~w~{t}");
+        private void Off(string t, int ms = 4500) => Game.DisplaySubtitle($"~b~~h~Officer:~h~ ~w~{t}", ms);
+        private void Emp(string t, int ms = 4500) => Game.DisplaySubtitle($"~y~~h~Employee:~h~ ~w~{t}", ms);
+        private void Sus(string t, int ms = 4500) => Game.DisplaySubtitle($"~r~~h~Suspect:~h~ ~w~{t}",  ms);
+        private void Disp(string t) => Game.DisplayNotification($"~b~~h~Dispatch:~h~ ~w~{t}");
 
         // =============================================================
         //  LSPDFR-LIFECYCLE
@@ -128,7 +128,7 @@ namespace belteMex
             }
             catch (Exception ex)
             {
-                Player.LogTrivial($"[Trespassing] OnBefore: {ex.Message}");
+                Game.LogTrivial($"[Trespassing] OnBefore: {ex.Message}");
                 return false;
             }
             return base.OnBeforeCalloutDisplayed();
@@ -151,7 +151,7 @@ namespace belteMex
 
                 SpawnScene();
             }
-            catch (Exception ex) { Player.LogTrivial($"[Trespassing] OnAccepted: {ex.Message}"); }
+            catch (Exception ex) { Game.LogTrivial($"[Trespassing] OnAccepted: {ex.Message}"); }
             return true;
         }
 
@@ -180,7 +180,7 @@ namespace belteMex
             }
             else
             {
-                Player.LogTrivial("[Trespassing] Employee konnte nicht gespawnt werden – überspringe Phase 1.");
+                Game.LogTrivial("[Trespassing] Employee konnte nicht gespawnt werden – überspringe Phase 1.");
                 _employeeDone = true;
             }
 
@@ -247,7 +247,7 @@ namespace belteMex
                 try { NativeFunction.CallByName<uint>("FREEZE_ENTITY_POSITION", (NativeArgument)p, (NativeArgument)true); } catch { }
                 return p;
             } catch (Exception ex) {
-                Player.LogTrivial($"[Trespassing] SpawnT ({mn}): {ex.Message}");
+                Game.LogTrivial($"[Trespassing] SpawnT ({mn}): {ex.Message}");
                 return null;
             }
         }
@@ -310,7 +310,7 @@ namespace belteMex
             if (OKT(_employee)) {
                 try { NativeFunction.CallByName<uint>("CLEAR_PED_TASKS_IMMEDIATELY", (NativeArgument)_employee); } catch { }
                 try { NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY",
-                    (NativeArgument)_employee, (NativeArgument)Player.LocalPlayer.Character, (NativeArgument)1500); } catch { }
+                    (NativeArgument)_employee, (NativeArgument)Game.LocalPlayer.Character, (NativeArgument)1500); } catch { }
             }
             GameFiber.Sleep(1800);
             PlayDialogGestureT(_employee, "point");
@@ -352,7 +352,7 @@ namespace belteMex
             if (OKT(_suspect)) {
                 try { NativeFunction.CallByName<uint>("CLEAR_PED_TASKS_IMMEDIATELY", (NativeArgument)_suspect); } catch { }
                 try { NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY",
-                    (NativeArgument)_suspect, (NativeArgument)Player.LocalPlayer.Character, (NativeArgument)1500); } catch { }
+                    (NativeArgument)_suspect, (NativeArgument)Game.LocalPlayer.Character, (NativeArgument)1500); } catch { }
             }
             GameFiber.Sleep(1800);
 
@@ -386,7 +386,7 @@ namespace belteMex
                 _suspect.Tasks.Wander();
             }
 
-            Player.DisplayNotification(
+            Game.DisplayNotification(
                 "~g~Situation resolved.~w~ Suspect is leaving. " +
                 "No further action required, or arrest for trespassing at your discretion.");
             ShowEndHint();
@@ -431,7 +431,7 @@ namespace belteMex
                 _suspect.Tasks.Wander();
             }
 
-            Player.DisplayNotification(
+            Game.DisplayNotification(
                 "~g~Situation resolved.~w~ Suspect is leaving voluntarily. No arrest required.");
             ShowEndHint();
         }
@@ -471,7 +471,7 @@ namespace belteMex
             Sus("This is harassment. I know my rights.");
             GameFiber.Sleep(4500);
 
-            Player.DisplayNotification(
+            Game.DisplayNotification(
                 "~o~Suspect refuses to comply.~w~ Detain or arrest for trespassing at your discretion.");
             ShowEndHint();
         }
@@ -491,14 +491,14 @@ namespace belteMex
                 _suspect.KeepTasks = false;
                 try {
                     NativeFunction.CallByName<uint>("TASK_SMART_FLEE_PED",
-                        (NativeArgument)_suspect, (NativeArgument)Player.LocalPlayer.Character,
+                        (NativeArgument)_suspect, (NativeArgument)Game.LocalPlayer.Character,
                         (NativeArgument)100f, (NativeArgument)60000, (NativeArgument)false, (NativeArgument)false);
                 }
                 catch { _suspect.Tasks.Wander(); }
             }
 
             _fleeing = true;
-            Player.DisplayNotification(
+            Game.DisplayNotification(
                 "~r~Suspect is fleeing on foot!~w~ Pursue and apprehend.");
 
             GameFiber.StartNew(() => {
@@ -513,7 +513,7 @@ namespace belteMex
                     GameFiber.Sleep(3500);
                     Off("On the ground. Hands where I can see them.");
                     GameFiber.Sleep(4000);
-                    Player.DisplayNotification("~g~Suspect apprehended.~w~ Arrest for trespassing at your discretion.");
+                    Game.DisplayNotification("~g~Suspect apprehended.~w~ Arrest for trespassing at your discretion.");
                     ShowEndHint();
                 }
             });
@@ -559,25 +559,25 @@ namespace belteMex
             Off("DROP THE WEAPON! Drop it NOW!");
             GameFiber.Sleep(4000);
 
-            Player.DisplayNotification(
+            Game.DisplayNotification(
                 "~r~~h~WARNING:~h~ ~w~Armed suspect! Suspect has drawn a weapon. Exercise extreme caution.");
 
             if (OKT(_suspect)) {
                 // Waffe auf Officer richten
                 try { NativeFunction.CallByName<uint>("TASK_AIM_GUN_AT_ENTITY",
-                    (NativeArgument)_suspect, (NativeArgument)Player.LocalPlayer.Character, (NativeArgument)8000, (NativeArgument)true); } catch { }
+                    (NativeArgument)_suspect, (NativeArgument)Game.LocalPlayer.Character, (NativeArgument)8000, (NativeArgument)true); } catch { }
 
                 GameFiber.StartNew(() => {
                     GameFiber.Sleep(8000);
                     if (_ended || !OKT(_suspect)) return;
-                    float fd = Vector3.Distance(Player.LocalPlayer.Character.Position, _suspect.Position);
+                    float fd = Vector3.Distance(Game.LocalPlayer.Character.Position, _suspect.Position);
                     // Näher als 6m → Kampf; sonst → Flucht
                     if (fd < 6f) {
                         try { NativeFunction.CallByName<uint>("TASK_COMBAT_PED",
-                            (NativeArgument)_suspect, (NativeArgument)Player.LocalPlayer.Character, (NativeArgument)0, (NativeArgument)16); } catch { }
+                            (NativeArgument)_suspect, (NativeArgument)Game.LocalPlayer.Character, (NativeArgument)0, (NativeArgument)16); } catch { }
                     } else {
                         try { NativeFunction.CallByName<uint>("TASK_SMART_FLEE_PED",
-                            (NativeArgument)_suspect, (NativeArgument)Player.LocalPlayer.Character,
+                            (NativeArgument)_suspect, (NativeArgument)Game.LocalPlayer.Character,
                             (NativeArgument)100f, (NativeArgument)30000, (NativeArgument)false, (NativeArgument)false); } catch { }
                     }
                 });
@@ -602,21 +602,21 @@ namespace belteMex
             base.Process();
             if (_ended) return;
 
-            Ped player = Player.LocalPlayer.Character;
+            Ped player = Game.LocalPlayer.Character;
             float dE = OKT(_employee) ? Vector3.Distance(player.Position, _employee.Position) : 999f;
             float dS = OKT(_suspect)  ? Vector3.Distance(player.Position, _suspect.Position)  : 999f;
 
             if (!_employeeDone)
             {
                 if (dS < 8f && dE > 10f)
-                    Player.DisplayHelp("Speak with the ~g~employee~w~ first.");
+                    Game.DisplayHelp("Speak with the ~g~employee~w~ first.");
                 else if (dE < 15f)
-                    Player.DisplayHelp($"Press ~b~{ChillConfig.IKS}~w~ to speak with the employee.");
+                    Game.DisplayHelp($"Press ~b~{ChillConfig.IKS}~w~ to speak with the employee.");
 
-                if (Player.IsKeyDown(ChillConfig.InteractKey))
+                if (Game.IsKeyDown(ChillConfig.InteractKey))
                 {
                     if (dE < 5f) { _employeeDone = true; GameFiber.StartNew(RunEmployeeDialog); }
-                    else if (dE < 15f) Player.DisplayHelp($"Get closer to the employee and press ~b~{ChillConfig.IKS}~w~.");
+                    else if (dE < 15f) Game.DisplayHelp($"Get closer to the employee and press ~b~{ChillConfig.IKS}~w~.");
                 }
             }
             else if (_employeeDone && !_suspectDialogStarted && !_fleeing)
@@ -624,9 +624,9 @@ namespace belteMex
                 string hint = (_outcome >= 35 && _outcome <= 59)
                     ? $"Press ~b~{ChillConfig.IKS}~w~ to wake up the person."
                     : $"Press ~b~{ChillConfig.IKS}~w~ to approach the suspect.";
-                if (dS < 15f) Player.DisplayHelp(hint);
+                if (dS < 15f) Game.DisplayHelp(hint);
 
-                if (Player.IsKeyDown(ChillConfig.InteractKey) && dS < 5f)
+                if (Game.IsKeyDown(ChillConfig.InteractKey) && dS < 5f)
                 {
                     _suspectDialogStarted = true;
                     GameFiber.StartNew(() => {
@@ -643,7 +643,7 @@ namespace belteMex
             {
                 // Officer-Jagd: Abstand halten während Flucht, Stellung wenn nah
                 // (Das Flucht-Task läuft autonom – Officer kann normal folgen via FOOT)
-                Player.DisplayHelp($"Pursue the suspect on foot!");
+                Game.DisplayHelp($"Pursue the suspect on foot!");
                 if (dS < 2.5f)
                 {
                     _suspectCaught = true;
@@ -653,7 +653,7 @@ namespace belteMex
                         try { _suspect.Tasks.Clear(); } catch { }
                         GameFiber.Sleep(500);
                         try { NativeFunction.CallByName<uint>("TASK_HANDS_UP",
-                            (NativeArgument)_suspect, (NativeArgument)10000, (NativeArgument)Player.LocalPlayer.Character, (NativeArgument)(-1), (NativeArgument)false); } catch { }
+                            (NativeArgument)_suspect, (NativeArgument)10000, (NativeArgument)Game.LocalPlayer.Character, (NativeArgument)(-1), (NativeArgument)false); } catch { }
                         GameFiber.Sleep(1000);
                         Sus("Okay! Okay! I'm done running!");
                         GameFiber.Sleep(4000);
@@ -661,7 +661,7 @@ namespace belteMex
                         GameFiber.Sleep(3500);
                         Sus("I wasn't doing nothing, man...");
                         GameFiber.Sleep(3500);
-                        Player.DisplayNotification("~g~Suspect apprehended.~w~ Arrest for trespassing at your discretion.");
+                        Game.DisplayNotification("~g~Suspect apprehended.~w~ Arrest for trespassing at your discretion.");
                         ShowEndHint();
                     });
                 }
@@ -669,9 +669,9 @@ namespace belteMex
             else if (_canEnd)
             {
                 if ((DateTime.Now - _endHintStartT).TotalSeconds < 10)
-                    Player.DisplayHelp($"Press ~b~{ChillConfig.EKS}~w~ to finish the callout.");
+                    Game.DisplayHelp($"Press ~b~{ChillConfig.EKS}~w~ to finish the callout.");
 
-                if (Player.IsKeyDown(ChillConfig.EndKey))
+                if (Game.IsKeyDown(ChillConfig.EndKey))
                 {
                     _ended = true;
                     End();
@@ -690,7 +690,7 @@ namespace belteMex
                     if (OKT(p) && !p.IsDead) { try { p.Dismiss(); } catch { } }
             } catch { }
             base.End();
-            Player.LogTrivial("[Trespassing] Cleanup done.");
+            Game.LogTrivial("[Trespassing] Cleanup done.");
         }
     }
 }
