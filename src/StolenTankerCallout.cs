@@ -48,7 +48,7 @@ namespace belteMex
         private Vector3 _callerPos;
         private Vector3 _suspectPos;
 
-        private void Sgt2(string t, int ms = 4500)
+        private void Sgt(string t, int ms = 4500)
             => Game.DisplaySubtitle("~b~~h~Sergeant:~h~ ~w~" + t, ms);
         private void Cal(string t, int ms = 4500)
             => Game.DisplaySubtitle("~g~~h~Driver:~h~ ~w~" + t, ms);
@@ -199,15 +199,15 @@ namespace belteMex
 
             Cal("Thank God you're here! Someone stole my tanker!");
             GameFiber.Sleep(5000);
-            Sgt2("Calm down. Tell me what happened.");
+            Sgt("Calm down. Tell me what happened.");
             GameFiber.Sleep(4500);
             Cal("I pulled over to check the rear lights. Came back – gone. Just gone.");
             GameFiber.Sleep(6000);
-            Sgt2("Which direction did it go?");
+            Sgt("Which direction did it go?");
             GameFiber.Sleep(4000);
             Cal("East. It went east. Full petroleum load. Officer, that cargo is highly flammable!");
             GameFiber.Sleep(6000);
-            Sgt2("Understood. Stay here. We'll find it.");
+            Sgt("Understood. Stay here. We'll find it.");
             GameFiber.Sleep(4500);
             Cal("Please hurry. If that thing crashes...");
             GameFiber.Sleep(4500);

@@ -167,7 +167,7 @@ namespace belteMex
             Game.DisplaySubtitle("~g~~h~Witness:~h~ ~w~" + t, ms);
         }
 
-        private bool OKW2(Ped p) => p != null && p.IsValid() && p.Exists();
+        private bool OKW(Ped p) => p != null && p.IsValid() && p.Exists();
 
         public override bool OnBeforeCalloutDisplayed()
         {
@@ -323,7 +323,7 @@ namespace belteMex
             WitnessDef def = Scenes[_sceneIdx].Witnesses[_selectedWitnesses[wi]];
             Ped p = _witnesses[wi];
 
-            if (OKW2(p))
+            if (OKW(p))
             {
                 try { NativeFunction.CallByName<uint>("CLEAR_PED_TASKS_IMMEDIATELY", (NativeArgument)p); } catch { }
                 try { NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", (NativeArgument)p, (NativeArgument)Game.LocalPlayer.Character, (NativeArgument)1500); } catch { }
@@ -386,7 +386,7 @@ namespace belteMex
 
             Ped p = Game.LocalPlayer.Character;
             Vector3 scene = Scenes[_sceneIdx].VictimGround;
-            float d = OKW2(_victim) ? Vector3.Distance(p.Position, _victim.Position) : Vector3.Distance(p.Position, scene);
+            float d = OKW(_victim) ? Vector3.Distance(p.Position, _victim.Position) : Vector3.Distance(p.Position, scene);
 
             if (_phase == 0)
             {
@@ -409,7 +409,7 @@ namespace belteMex
             {
                 for (int wi = 0; wi < 3; wi++)
                 {
-                    if (_witnessDialogDone[wi] || !OKW2(_witnesses[wi])) continue;
+                    if (_witnessDialogDone[wi] || !OKW(_witnesses[wi])) continue;
                     float wd = Vector3.Distance(p.Position, _witnesses[wi].Position);
                     if (wd < 15f) Game.DisplayHelp("Press ~b~" + ChillConfig.IKS + "~w~ to speak with the " + Scenes[_sceneIdx].Witnesses[_selectedWitnesses[wi]].Role + ".");
                     if (Game.IsKeyDown(ChillConfig.InteractKey) && wd < 5f)
@@ -440,9 +440,9 @@ namespace belteMex
                     foreach (Blip b in _witnessBlips)
                         if (b != null && b.IsValid()) b.Delete();
 
-                if (OKW2(_victim)) { try { _victim.Dismiss(); } catch { } }
+                if (OKW(_victim)) { try { _victim.Dismiss(); } catch { } }
                 if (_witnesses != null)
-                    foreach (Ped p in _witnesses) if (OKW2(p)) { try { p.Dismiss(); } catch { } };
+                    foreach (Ped p in _witnesses) if (OKW(p)) { try { p.Dismiss(); } catch { } };
             }
             catch { }
             base.End();
