@@ -173,7 +173,7 @@ namespace belteMex
             {
                 try { NativeFunction.CallByName<uint>("CLEAR_PED_TASKS_IMMEDIATELY", (NativeArgument)_caller); } catch { }
                 try { NativeFunction.CallByName<uint>("TASK_TURN_PED_TO_FACE_ENTITY", (NativeArgument)_caller,
-                    (NativeArgument)(Entity)Game.LocalPlayer.Character, (NativeArgument)1500); } catch { }
+                    (NativeArgument)Game.LocalPlayer.Character, (NativeArgument)1500); } catch { }
             }
             GameFiber.Sleep(1800);
 
@@ -296,9 +296,9 @@ namespace belteMex
             // 6. Blip am Treffpunkt
             _tankerBlip = new Blip(_suspectPos);
             try { NativeFunction.CallByName<uint>("SET_BLIP_COLOUR",
-                (NativeArgument)_tankerBlip, (NativeArgument)(int)1); } catch { }
+                (NativeArgument)_tankerBlip, (NativeArgument)1); } catch { }
             try { NativeFunction.CallByName<uint>("SET_BLIP_SPRITE",
-                (NativeArgument)_tankerBlip, (NativeArgument)(int)56); } catch { }
+                (NativeArgument)_tankerBlip, (NativeArgument)56); } catch { }
             _tankerBlip.EnableRoute(Color.Red);
         }
 

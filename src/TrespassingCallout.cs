@@ -192,7 +192,7 @@ namespace belteMex
                 ? HomelessSleepScenario
                 : SuspectScenarios[_rndT.Next(SuspectScenarios.Length)];
 
-            _suspect = SpawnT(sModel, sp, (float)(180f));
+            _suspect = SpawnT(sModel, sp, 180f);
             if (_suspect != null)
             {
                 // Unverwundbar halten
