@@ -914,7 +914,7 @@ namespace belteMex
             Ped player = Game.LocalPlayer.Character;
             float dA = OKP(_pedA) ? Vector3.Distance(player.Position, _pedA.Position) : 999f;
             float dB = OKP(_pedB) ? Vector3.Distance(player.Position, _pedB.Position) : 999f;
-            if (_spotType == 2) { float dC = dA; dA = dB; dB = dC; } // spot type 2: the caller is PedA, the owner PedB
+            if (_spotType == 2) (dA, dB) = (dB, dA); // spot type 2: the caller is PedA, the owner PedB
 
             // When player arrives nearby: re-face all peds toward player
             if (!_playerArrivedNear && !_callerDone && (dA < 20f || dB < 20f))
