@@ -219,7 +219,7 @@ namespace belteMex
                 GameFiber.StartNew(delegate {
                     GameFiber.Sleep(800);
                     ApplyBehavior();
-                    if (_spotType > 0) ApplyA2A3Animations();
+                    if (_spotType > 0) ApplyReservedAndBlockerAnimations();
                     if (_spotType == 0) StartArgueLoop();
                 });
             } catch (Exception ex) { Game.LogTrivial("[ParkingDispute] OnAccepted: " + ex.Message); }
@@ -346,12 +346,12 @@ namespace belteMex
             } catch (Exception ex) { Game.LogTrivial("[ParkingDispute] SpawnPed: " + ex.Message); return null; }
         }
 
-        private void ApplyA2A3Animations()
+        private void ApplyReservedAndBlockerAnimations()
         {
             if (_spotType == 0) return; // legit: handled in StartArgueLoop
             if (_spotType == 1)
             {
-                // A2: PedA waiting/impatient, PedB on phone
+                // reserved bay: PedA waiting/impatient, PedB on phone
                 if (OKP(_pedA)) { try { NativeFunction.CallByName<uint>("TASK_START_SCENARIO_IN_PLACE", _pedA, "WORLD_HUMAN_STAND_IMPATIENT", 0, true); } catch {} }
                 if (OKP(_pedB)) { try { NativeFunction.CallByName<uint>("TASK_START_SCENARIO_IN_PLACE", _pedB, "WORLD_HUMAN_STAND_MOBILE", 0, true); } catch {} }
             }
@@ -509,9 +509,9 @@ namespace belteMex
             _dialogActive = false;
         }
 
-        // ---------- A2 CALLER DIALOG ----------
+        // ---------- RESERVED BAY CALLER DIALOG ----------
 
-        private void RunA2CallerDialog()
+        private void RunReservedCallerDialog()
         {
             if (OKP(_pedB))
             {
@@ -548,9 +548,9 @@ namespace belteMex
             _dialogActive = false;
         }
 
-        // ---------- A2 PEDA (offender) DIALOG + MENU ----------
+        // ---------- RESERVED BAY PEDA (offender) DIALOG + MENU ----------
 
-        private void RunA2SnatcherDialog()
+        private void RunReservedSnatcherDialog()
         {
             if (OKP(_pedA))
             {
@@ -585,12 +585,12 @@ namespace belteMex
                 GameFiber.Sleep(3500);
             }
 
-            bool chose = ShowA2Menu();
-            if (chose) GameFiber.StartNew(delegate { RunA2OutcomeWarning(); });
+            bool chose = ShowReservedMenu();
+            if (chose) GameFiber.StartNew(delegate { RunReservedOutcomeWarning(); });
             else       ShowEndHintD();
         }
 
-        private bool ShowA2Menu()
+        private bool ShowReservedMenu()
         {
             _dialogActive = false;
             DateTime t = DateTime.Now;
@@ -604,7 +604,7 @@ namespace belteMex
             return false;
         }
 
-        private void RunA2OutcomeWarning()
+        private void RunReservedOutcomeWarning()
         {
             // PedA drives off first
             if (OKP(_pedA) && OKV(_vehA))
@@ -630,9 +630,9 @@ namespace belteMex
             ShowEndHintD();
         }
 
-        // ---------- A3 CALLER DIALOG (Caller role) ----------
+        // ---------- BLOCKER CALLER DIALOG (Caller role) ----------
 
-        private void RunA3CallerDialog()
+        private void RunBlockerCallerDialog()
         {
             if (OKP(_pedA))
             {
@@ -656,9 +656,9 @@ namespace belteMex
             _dialogActive = false;
         }
 
-        // ---------- A3 OWNER DIALOG ----------
+        // ---------- BLOCKER OWNER DIALOG ----------
 
-        private void RunA3OwnerDialog()
+        private void RunBlockerOwnerDialog()
         {
             if (OKP(_pedB))
             {
@@ -675,7 +675,7 @@ namespace belteMex
                 PlayGestureD(_pedB, "shrug");
                 Game.DisplaySubtitle("~r~~h~Driver:~h~ ~w~Oh – shoot, sorry. I didn't realise. I'll move it right now.", 5500);
                 GameFiber.Sleep(6000);
-                GameFiber.StartNew(delegate { RunA3OutcomeDrives(); });
+                GameFiber.StartNew(delegate { RunBlockerOutcomeDrives(); });
             }
             else if (_outcome == 1) // attitude
             {
@@ -694,11 +694,11 @@ namespace belteMex
                 PlayGestureD(_pedB, "agitated");
                 Game.DisplaySubtitle("~r~~h~Driver:~h~ ~w~Who complained? Was it that guy over there?! I'll deal with HIM.", 5500);
                 GameFiber.Sleep(6000);
-                GameFiber.StartNew(delegate { RunA3OutcomeAttacks(); });
+                GameFiber.StartNew(delegate { RunBlockerOutcomeAttacks(); });
             }
         }
 
-        private void RunA3OutcomeDrives()
+        private void RunBlockerOutcomeDrives()
         {
             // Driver gets in and drives away
             if (OKP(_pedB) && OKV(_vehA))
@@ -711,7 +711,7 @@ namespace belteMex
             ShowEndHintD();
         }
 
-        private void RunA3OutcomeAttacks()
+        private void RunBlockerOutcomeAttacks()
         {
             _pedB.BlockPermanentEvents = false; _pedB.KeepTasks = false;
             Game.DisplayNotification("~r~~h~WARNING:~h~~w~ Driver is attacking the complainant!");
@@ -742,7 +742,7 @@ namespace belteMex
             });
         }
 
-        // ---------- ORIGINAL LEGIT SPOT DIALOG ----------
+        // ---------- LEGIT SPOT DIALOG ----------
 
         private void RunSnatcherDialog()
         {
@@ -935,8 +935,8 @@ namespace belteMex
                 if (Game.IsKeyDown(ChillConfig.InteractKey) && dB < 5f)
                 {
                     _dialogActive = true;
-                    if (_spotType == 1) GameFiber.StartNew(delegate { RunA2CallerDialog(); });
-                    else if (_spotType == 2) GameFiber.StartNew(delegate { RunA3CallerDialog(); });
+                    if (_spotType == 1) GameFiber.StartNew(delegate { RunReservedCallerDialog(); });
+                    else if (_spotType == 2) GameFiber.StartNew(delegate { RunBlockerCallerDialog(); });
                     else GameFiber.StartNew(delegate { RunCallerDialog(); });
                 }
             }
@@ -949,8 +949,8 @@ namespace belteMex
                     {
                         _dialogActive = true;
                         _snatcherDone = true;
-                        if (_spotType == 1) GameFiber.StartNew(delegate { RunA2SnatcherDialog(); });
-                        else if (_spotType == 2) GameFiber.StartNew(delegate { RunA3OwnerDialog(); });
+                        if (_spotType == 1) GameFiber.StartNew(delegate { RunReservedSnatcherDialog(); });
+                        else if (_spotType == 2) GameFiber.StartNew(delegate { RunBlockerOwnerDialog(); });
                         else GameFiber.StartNew(delegate { RunSnatcherDialog(); });
                     }
                     else if (dA < 15f) Game.DisplayHelp("Get closer to the other driver and press ~b~" + ChillConfig.IKS + "~w~.");
