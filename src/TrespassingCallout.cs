@@ -187,7 +187,7 @@ namespace belteMex
             Vector3 sp = SuspectSpawns[_rndT.Next(SuspectSpawns.Length)];
             string sModel = SuspectModels[_rndT.Next(SuspectModels.Length)];
 
-            // PhantomObdachlos (35-59): immer WORLD_HUMAN_BUM_SLUMPED
+            // Obdachlos (35-59): immer WORLD_HUMAN_BUM_SLUMPED
             string firstScenario = (_outcome >= 35 && _outcome <= 59)
                 ? HomelessSleepScenario
                 : SuspectScenarios[_rndT.Next(SuspectScenarios.Length)];
@@ -302,7 +302,7 @@ namespace belteMex
         }
 
         // =============================================================
-        //  PHASE 2A – MITARBEITER-DIALOG
+        //  MITARBEITER-DIALOG
         // =============================================================
         private void RunEmployeeDialog()
         {
@@ -344,7 +344,7 @@ namespace belteMex
         }
 
         // =============================================================
-        //  PHASE 2B – VERDÄCHTIGEN-DIALOG
+        //  VERDÄCHTIGEN-DIALOG
         // =============================================================
         private void RunSuspectDialog()
         {
@@ -360,12 +360,12 @@ namespace belteMex
             else if (_outcome <= 59) OutcomeHomeless();
             else if (_outcome <= 79) OutcomeRefuses();
             else if (_outcome <= 94) OutcomeFlees();
-            else OutcomeArmed();  // PhantomArmed (95-99)
+            else OutcomeArmed();  // Armed (95-99)
         }
 
         private void OutcomeHomeless()
         {
-            // PhantomObdachlos (35-59)
+            // Obdachlos (35-59)
             Off("Can you tell me why you're on this property?");
             GameFiber.Sleep(4700);
             PlayDialogGestureT(_suspect, "plead");
@@ -394,7 +394,7 @@ namespace belteMex
 
         private void OutcomeLost()
         {
-            // PhantomVerloren (0–34): Suspekt ist verwirrt / desorientiert
+            // Verloren (0–34): Suspekt ist verwirrt / desorientiert
             Off("Excuse me – are you aware you're on private property?");
             GameFiber.Sleep(5000);
 
@@ -478,7 +478,7 @@ namespace belteMex
 
         private void OutcomeFlees()
         {
-            // PhantomFlieht: Suspekt erkennt Officer sofort → Flucht
+            // Flieht: Suspekt erkennt Officer sofort → Flucht
             Off("Hey – stop right there. Police. You're trespassing.");
             GameFiber.Sleep(4500);
             Sus("I'm not going back to jail – I'm out of here!");
